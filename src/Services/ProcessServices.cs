@@ -1,0 +1,441 @@
+using ZENLAVO.SelvoLin.Models;
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ZENLAVO.SelvoLin.Services
+{
+    class ProcessServices
+    {
+        private GUIProxy GUI;
+        private Configuration Configuration;
+        internal Device Device { set; get; }
+        internal WIMType WIM { set; get; }
+        private AppState State;
+        private BackgroundWorker Worker;
+        private Exception GlobalException;
+
+        internal ProcessServices(GUIProxy gui, Configuration configuration)
+        {
+            GUI = gui;
+            Configuration = configuration;
+            State = AppState.PreparingWIM;
+        }
+
+        internal bool StartProcessWarning(Window caller)
+        {
+            string captin = "Attention";
+            string msg =
+                "The application will erase all data on:\n" +
+                $"Disk {Device.DiskNumber} \"{Device.Model}\".\n" +
+                $"Are you sure you want to continue?";
+            MessageBoxButton btns = MessageBoxButton.YesNo;
+            MessageBoxImage img = MessageBoxImage.Warning;
+            return MessageBox
+                .Show(caller, msg, captin, btns, img)
+                .Equals(MessageBoxResult.Yes);
+        }
+
+        internal void StartProcess()
+        {
+            Worker = new BackgroundWorker();
+            Worker.WorkerReportsProgress = true;
+            Worker.DoWork += Worker_DoWork;
+            Worker.ProgressChanged += Worker_ProgressChanged;
+            Worker.RunWorkerAsync();
+        }
+
+        private void Worker_DoWork(object sender, DoWorkEventArgs e)
+        {
+            var system = new SystemServices();
+            system.PreventSleep();
+            GUI.UpdateAppState(AppState.InProgress);
+            try
+            {
+                switch (State)
+                {
+                    case AppState.PreparingWIM:
+                        PrepareWIM();
+                        goto case AppState.DownloadingUnattended;
+                    case AppState.DownloadingUnattended:
+                        State = AppState.DownloadingUnattended;
+                        Worker.ReportProgress(
+                            -1, 
+                            StateToString(State) + ": Connecting"
+                        );
+                        new WebServices(Configuration).DownloadUnattendedFile(Worker);
+                        goto case AppState.PreparingDevice;
+                    case AppState.PreparingDevice:
+                        State = AppState.PreparingDevice;
+                        PrepareDevice();
+                        goto case AppState.ApplyingImage;
+                    case AppState.ApplyingImage:
+                        State = AppState.ApplyingImage;
+                        ImageDevice();
+                        goto case AppState.FinalizingDevice;
+                    case AppState.FinalizingDevice:
+                        State = AppState.FinalizingDevice;
+                        FinalizeDevice();
+                        goto case AppState.TweakingSystem;
+                    case AppState.TweakingSystem:
+                        State = AppState.TweakingSystem;
+                        if (!Configuration.IsAdmin)
+                        {
+                            TweakSystem();
+                        }
+                        goto case AppState.Done;
+                    case AppState.Done:
+                        State = AppState.Done;
+                        string msg = StateToString(State);
+                        Worker.ReportProgress(100, msg);
+                        string output = msg + "\n\tUsing: " + Device.Model;
+                        new AppServices().AppendToLog(
+                            Configuration.DataFolder,
+                            output
+                        );
+
+                        msg = StateToString(State);
+                        if (Configuration.IsAdmin)
+                        {
+                            msg += "\n\n" +
+                            "  - System Hibernation wasn't modified by the app.\n" +
+                            "  - Windows To Go startup wasn't modified by the app.";
+                        }
+                        Worker.ReportProgress(-5, msg);
+
+                        break;
+                    default:
+                        throw new Exception("Invalid process step");
+                }
+                system.AllowSleep();
+            }
+            catch (Exception ex)
+            {
+                system.AllowSleep();
+                GlobalException = ex;
+                Worker.ReportProgress(-4);
+            }
+        }
+
+        private void Worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            int percent = e.ProgressPercentage;
+            string userState = e.UserState?.ToString();
+            switch (percent)
+            {
+                case -1:
+                    if (!string.IsNullOrEmpty(userState))
+                    {
+                        GUI.UpdateStatusMessage(userState);
+                    }
+                    break;
+                case -2:
+                    GUI.ToggleProgressBarIndeterminate(true);
+                    break;
+                case -3:
+                    GUI.ToggleProgressBarIndeterminate(false);
+                    break;
+                case -4:
+                    bool @try = HandleException(GUI.GetWindow());
+                    if (@try)
+                    {
+                        Worker.RunWorkerAsync();
+                    }
+                    else 
+                    {
+                        GUI.UpdateAppState(AppState.Done);
+                        GUI.UpdateStartButtonContent("Close");
+                        GUI.ToggleControls(true);
+                    }
+                    break;
+                case -5:
+                    new DataFolderServices().Clean(Configuration.DataFolder);
+                    new AppServices().ShowInfoMessage(
+                        GUI.GetWindow(),
+                        userState,
+                        "SelvoLin Installer"
+                    );
+                    GUI.UpdateAppState(AppState.Done);
+                    GUI.UpdateStartButtonContent("Close");
+                    GUI.ToggleControls(true);
+                    break;
+                default:
+                    GUI.UpdateProgressBarValue(percent);
+                    if (!string.IsNullOrEmpty(userState))
+                    {
+                        GUI.UpdateStatusMessage(userState);
+                    }
+                    break;
+            }
+        }
+
+        private void PrepareWIM()
+        {
+            try
+            {
+                Worker.ReportProgress(-1, StateToString(State));
+                new WebServices(Configuration).DownloadWIM(
+                    WIM,
+                    Worker
+                );
+                Worker.ReportProgress(-2);
+                Worker.ReportProgress(-1, "Checking local WIM file integrity");
+                new DataFolderServices().CheckWIMIntegrity(Configuration, WIM);
+                Worker.ReportProgress(-3);
+            }
+            catch (Exception ex)
+            {
+                Worker.ReportProgress(-3);
+                throw ex;
+            }
+        }
+
+        private void PrepareDevice()
+        {
+            string state = StateToString(State);
+            try
+            {
+                var devices = new DeviceServices();
+                int driveNumber = Device.DiskNumber;
+
+                Worker.ReportProgress(-2);
+                Worker.ReportProgress(-1, state + ": Cleaning");
+                devices.CleanDisk(Device);
+
+                Worker.ReportProgress(-1, state + ": Initializing");
+                devices.InitDisk(Device, PartitionStyle.GPT);
+
+                Worker.ReportProgress(-1, state + ": Creating boot sector");
+                devices.CreateBootPartition(Device);
+
+                Worker.ReportProgress(-1, state + ": Formatting boot sector");
+                devices.FormatBootPartition(driveNumber, FileSystem.FAT32);
+
+                Worker.ReportProgress(-1, state + ": Creating system sector");
+                devices.CreateSystemPartition(Device);
+
+                Worker.ReportProgress(-1, state + ": Formatting system sector");
+                devices.FormatSystemPartition(driveNumber, FileSystem.NTFS);
+
+                Worker.ReportProgress(-1, state + ": Mounting boot sector");
+                devices.MountBootPartition(Device);
+                devices.MakeBootDriveLetterNonDefault(Device);
+
+                Worker.ReportProgress(-1, state + ": Mounting system sector");
+                devices.MountSystemPartition(Device);
+                devices.MakeSystemDriveLetterNonDefault(driveNumber);
+
+                Worker.ReportProgress(-3);
+            }
+            catch (Exception ex)
+            {
+                Worker.ReportProgress(-3);
+                Worker.ReportProgress(-1, state + ": Could not prepare the device");
+
+                string msg = "There's been an error while preparing the device:\n"
+                    + ex.Message;
+                throw new Exception(msg);
+            }
+        }
+
+        private void ImageDevice()
+        {
+            string state = StateToString(State);
+            try
+            {
+                var dism = new DISMServices();
+                var app = new AppServices();
+                string wimVersion = Configuration.WIMVersions[WIM];
+                char driveLetter = Device.SystemDriveLetter;
+                string fileName = "Unattend.xml";
+                string originFile = $"{driveLetter}:\\";
+
+                Worker.ReportProgress(-1, "Getting system image ready");
+                Worker.ReportProgress(-2);
+                dism.ApplyImage(Worker, Configuration.DataFolder, wimVersion, driveLetter);
+
+                Worker.ReportProgress(-2);
+                Worker.ReportProgress(-1, state + ": Copying policies");
+                app.ExportResource("ZENLAVO.SelvoLin.Resources.San_Policy.xml", driveLetter);
+                app.ExportResource("ZENLAVO.SelvoLin.Resources.AUTORUN.inf", driveLetter);
+                app.ExportResource("ZENLAVO.SelvoLin.Resources.SelvoLinUSB.dll", driveLetter);
+                new DataFolderServices().ExportFile(fileName, Configuration.DataFolder, originFile);
+                dism.ApplyPolicies(driveLetter);
+
+                Worker.ReportProgress(-1, state + ": Making device bootable");
+                new DeviceServices().MakeDeviceBootable(Device);
+                Worker.ReportProgress(-3);
+            }
+            catch (Exception ex)
+            {
+                Worker.ReportProgress(-1, state + ": failed");
+                string msg = "There's been an error while trying to image the device:\n"
+                    + ex.Message;
+                throw new Exception(msg);
+            }
+        }
+
+        private void FinalizeDevice()
+        {
+            string state = StateToString(State);
+            try
+            {
+                var devices = new DeviceServices();
+                Worker.ReportProgress(-2);
+                Worker.ReportProgress(-1, state + ": Unmounting boot partition");
+                devices.UnmountBootPartition(Device);
+
+                Worker.ReportProgress(-1, state + ": Unmounting system partition");
+                devices.UnmountSystemPartition(Device);
+
+                Worker.ReportProgress(-3);
+            }
+            catch (Exception ex)
+            {
+                Worker.ReportProgress(-3);
+                Worker.ReportProgress(-1, state + ": Could not unmount device");
+                string msg = "There's been an error while finalizing the device:\n"
+                    + ex.Message;
+                throw new Exception(msg);
+            }
+        }
+
+        private void TweakSystem()
+        {
+            string state = StateToString(State);
+            try
+            {
+                var system = new SystemServices();
+                Worker.ReportProgress(-2);
+                Worker.ReportProgress(-1, state + ": Disabling system hibernation");
+                system.DisableSystemHibernation();
+
+                Worker.ReportProgress(-1, state + ": Enabling Windows To Go startup");
+                system.EnableWindowsToGoStartup();
+                Worker.ReportProgress(-3);
+            }
+            catch (Exception ex)
+            {
+                Worker.ReportProgress(-3);
+                Worker.ReportProgress(-1, "Could not tweak the system");
+                string msg = "There's been an error while tweaking the system:\n"
+                    + ex.Message;
+                throw new Exception(msg);
+            }
+        }
+
+        internal bool TerminateApp(AppState state)
+        {
+            bool cancel = false;
+            if (state.Equals(AppState.InProgress))
+            {
+                string captin = "SelvoLin Installer";
+                string msg = @"The SelvoLin creation is in progress." + "\n"
+                    + "Are you sure you'd like to quit?";
+                bool exit = new AppServices()
+                    .ShowRetryMessage(GUI.GetWindow(), msg, captin)
+                    .Equals(MessageBoxResult.Yes);
+                if (exit)
+                {
+                    new SystemServices().KillAllSubProcessess();
+                }
+                else
+                {
+                    cancel = true;
+                }
+            }
+            else
+            {
+                new SystemServices().KillAllSubProcessess();
+            }
+            return cancel;
+        }
+
+        internal bool HandleException(Window caller)
+        {
+            var app = new AppServices();
+            string state = StateToString(State);
+            bool retry = false;
+            string msg = "Exception @ " + state + ":\n" +
+                GlobalException.Message.Trim() +
+                "\n\tUsing: " + Device.Model;
+            app.AppendToLog(Configuration.DataFolder, msg);
+
+            if (GlobalException is RetryableOperationException)
+            {
+                if (State.Equals(AppState.TweakingSystem))
+                {
+                    State = AppState.Done;
+                    app.ShowWarningMessage(caller, GlobalException.Message, state);
+                }
+                else if (State.Equals(AppState.PreparingWIM))
+                {
+                    if (Configuration.IsAdmin)
+                    {
+                        if (app.ShowRetryMessage(caller, GlobalException.Message, state)
+                        .Equals(MessageBoxResult.Yes))
+                        {
+                            new DataFolderServices()
+                                .RemoveWIM(
+                                    Configuration.DataFolder,
+                                    Configuration.WIMVersions[WIM]
+                                );
+                            State = AppState.PreparingWIM;
+                        }
+                        else
+                        {
+                            State = AppState.DownloadingUnattended;
+                        }
+                    }
+                    else
+                    {
+                        State = AppState.PreparingWIM;
+                        app.ShowWarningMessage(caller, GlobalException.Message, state);
+                    }
+                }
+                retry = true;
+
+            }
+            else
+            {
+                app.ShowErrorMessage(caller, GlobalException.Message, state);
+            }
+            return retry;
+        }
+
+        private string StateToString(AppState state)
+        {
+            string msg = "No state";
+            switch (state)
+            {
+                case AppState.PreparingWIM:
+                    msg = "Preparing WIM file";
+                    break;
+                case AppState.DownloadingUnattended:
+                    msg = "Downloading unattended file";
+                    break;
+                case AppState.PreparingDevice:
+                    msg = "Preparing device";
+                    break;
+                case AppState.ApplyingImage:
+                    msg = "Applying image";
+                    break;
+                case AppState.FinalizingDevice:
+                    msg = "Finalizing process";
+                    break;
+                case AppState.TweakingSystem:
+                    msg = "Tweaking system";
+                    break;
+                case AppState.Done:
+                    msg = "Process completed";
+                    break;
+                default:
+                    msg = "Error";
+                    break;
+            }
+            return msg;
+        }
+    }
+}
