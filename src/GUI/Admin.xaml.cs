@@ -130,10 +130,11 @@ namespace ZENLAVO.SelvoLin.GUI
                     return;
                 }
 
-                // Takes the second space-separated word of the text, e.g. "abc (Beta)" gives
-                // "Beta"; a value containing a space shifts this word and makes the parse fail.
+                // Takes the last space-separated word of the text, e.g. "21 H2 (Beta)" gives
+                // "Beta", as FillGUI puts the key last.
                 WIMType ChosenWIM;
-                if (Enum.TryParse(cbWims.Text.Split(' ')[1].Replace("(", "").Replace(")", ""), out ChosenWIM) == false)
+                String[] words = cbWims.Text.Split(' ');
+                if (Enum.TryParse(words[words.Length - 1].Replace("(", "").Replace(")", ""), out ChosenWIM) == false)
                 {
                     String message = "Could not enumerate the selected WIM.";
                     AppServices.ShowErrorMessage(this, message, "SelvoLin Installer");
@@ -158,7 +159,7 @@ namespace ZENLAVO.SelvoLin.GUI
                 }
 
                 // Add custom WIM URL to the configuration and set it as the WIM
-                Configuration.WIMVersions.Add(WIMType.Custom, cbWims.Text);
+                Configuration.WIMVersions[WIMType.Custom] = cbWims.Text;
                 Process.WIM = WIMType.Custom;
             }
 

@@ -322,7 +322,7 @@ namespace ZENLAVO.SelvoLin.Services
                 Worker.ReportProgress(-1, "Could not tweak the system");
                 string msg = "There's been an error while tweaking the system:\n"
                     + ex.Message;
-                throw new Exception(msg);
+                throw new RetryableOperationException(msg);
             }
         }
 
