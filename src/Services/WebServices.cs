@@ -119,6 +119,7 @@ namespace ZENLAVO.SelvoLin.Services
         {
             if (e.Error == null)
             {
+                File.Delete(Output);
                 File.Move(OutputTemp, Output);
                 Worker.ReportProgress(-1, StatusMessage + "Done");
             }

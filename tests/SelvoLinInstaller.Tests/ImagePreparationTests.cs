@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using ZENLAVO.SelvoLin.Models;
 using ZENLAVO.SelvoLin.Services;
@@ -111,15 +112,17 @@ namespace ZENLAVO.SelvoLin.Tests
         }
 
         [Fact]
-        public void DownloadUnattendedFileFetchesUnattendXml()
+        public async Task DownloadUnattendedFileReplacesAnEarlierUnattendXml()
         {
             using (var server = new FileServer())
             {
                 server.Add("Unattend.xml", "<unattend />");
                 Configuration configuration = Configuration(server);
+                File.WriteAllText(configuration.DataFolder + "Unattend.xml", "<stale />");
 
-                new WebServices(configuration).DownloadUnattendedFile(Worker());
+                Task download = Task.Run(() => new WebServices(configuration).DownloadUnattendedFile(Worker()));
 
+                Assert.Same(download, await Task.WhenAny(download, Task.Delay(30000)));
                 Assert.Equal("<unattend />", File.ReadAllText(configuration.DataFolder + "Unattend.xml"));
             }
         }
