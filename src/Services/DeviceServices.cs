@@ -111,7 +111,7 @@ namespace ZENLAVO.SelvoLin.Services {
         internal void CreateSystemPartition(Device device) {
             string script = string.Empty;
             if(device.PartitionStyle.Equals(PartitionStyle.MBR)) {
-                script = $@"New-Partition -DiskNumber {device.DiskNumber} -UseMaximumSize -IsActive;";
+                script = $@"New-Partition -DiskNumber {device.DiskNumber} -UseMaximumSize;";
             }
             else if(device.PartitionStyle.Equals(PartitionStyle.GPT)) {
                 //The GUID corresponds to the type Microsoft data
