@@ -141,7 +141,7 @@ namespace ZENLAVO.SelvoLin.Services
                     bool @try = HandleException(GUI.GetWindow());
                     if (@try)
                     {
-                        Worker.RunWorkerAsync();
+                        StartProcess();
                     }
                     else 
                     {
@@ -270,6 +270,7 @@ namespace ZENLAVO.SelvoLin.Services
             }
             catch (Exception ex)
             {
+                Worker.ReportProgress(-3);
                 Worker.ReportProgress(-1, state + ": failed");
                 string msg = "There's been an error while trying to image the device:\n"
                     + ex.Message;
