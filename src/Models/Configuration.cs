@@ -22,7 +22,7 @@ namespace ZENLAVO.SelvoLin.Models
 
         internal List<String> AllowedDevices { get; set; }
 
-        internal int LatestVersion { get; set; }
+        internal Version LatestVersion { get; set; }
 
         /// <summary>
         /// Its order must match the device combo box, which is filled in the same order and indexed

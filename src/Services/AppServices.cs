@@ -75,8 +75,7 @@ namespace ZENLAVO.SelvoLin.Services {
             if(element == null) {
                 throw new Exception(fileCorruptMsg);
             }
-            string version = element.Value.Replace(".", "");
-            configuration.LatestVersion = int.Parse(version);
+            configuration.LatestVersion = new Version(element.Value);
         }
 
         private Dictionary<Enum, string> ParseWIMVersions(XElement element) {
@@ -132,7 +131,7 @@ namespace ZENLAVO.SelvoLin.Services {
 
         internal void CheckForUpdates(Configuration configuration) {
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
-            int currentAppVersion = int.Parse($"{version.Major}{version.Minor}{version.Build}");
+            Version currentAppVersion = new Version(version.Major, version.Minor, version.Build);
 
             bool isOutdated = currentAppVersion < configuration.LatestVersion;
             if(isOutdated) {

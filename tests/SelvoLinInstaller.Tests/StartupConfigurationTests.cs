@@ -64,7 +64,7 @@ namespace ZENLAVO.SelvoLin.Tests
                 Assert.Equal(expected, user.WIMVersions);
                 Assert.Equal(new[] { "Stick A" }, user.AllowedDevices);
                 Assert.Equal("http://127.0.0.1/images/", user.DownloadServer);
-                Assert.Equal(100, user.LatestVersion);
+                Assert.Equal(new Version(1, 0, 0), user.LatestVersion);
 
                 Configuration admin = LoadRemote(server, true);
                 Assert.Equal(new[] { "Stick A", "Microsoft Virtual Disk", "Msft Virtual Disk" }, admin.AllowedDevices);
@@ -87,8 +87,8 @@ namespace ZENLAVO.SelvoLin.Tests
         public void CheckForUpdatesPassesTheAppsOwnVersionAndStopsForANewerOne()
         {
             var app = new AppServices();
-            app.CheckForUpdates(new Configuration { LatestVersion = 100 });
-            Assert.Throws<RetryableOperationException>(() => app.CheckForUpdates(new Configuration { LatestVersion = 101 }));
+            app.CheckForUpdates(new Configuration { LatestVersion = new Version(1, 0, 0) });
+            Assert.Throws<RetryableOperationException>(() => app.CheckForUpdates(new Configuration { LatestVersion = new Version(1, 0, 1) }));
         }
 
         [Fact]
