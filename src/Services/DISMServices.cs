@@ -24,28 +24,30 @@ namespace ZENLAVO.SelvoLin.Services {
             PSDataCollection<PSObject> outputCollection = new PSDataCollection<PSObject>();
             outputCollection.DataAdded += OutputCollection_DataAdded;
             //Use background thread for async powershell execution
-            PowerShell powerShell = PowerShell.Create();
-            powerShell.AddScript(script);
-            powerShell.AddParameter("imageFile", imageFile);
-            powerShell.AddParameter("applyDir", $@"{driveLetter}:\");
-            var psAsyncResult = powerShell.BeginInvoke<PSObject, PSObject>(null, outputCollection);
+            using(PowerShell powerShell = PowerShell.Create()) {
+                powerShell.AddScript(script);
+                powerShell.AddParameter("imageFile", imageFile);
+                powerShell.AddParameter("applyDir", $@"{driveLetter}:\");
+                var psAsyncResult = powerShell.BeginInvoke<PSObject, PSObject>(null, outputCollection);
 
-            //Wait for completion
-            while(!(psAsyncResult.IsCompleted)) {
-                Thread.Sleep(1000);
+                //Wait for completion
+                while(!(psAsyncResult.IsCompleted)) {
+                    Thread.Sleep(1000);
+                }
+
+                CheckErrors(powerShell, outputCollection);
             }
-
-            CheckErrors(powerShell, outputCollection);
         }
 
         internal void ApplyPolicies(char driveLetter) {
             string script = $@"Dism /Image:{driveLetter}:\ /Apply-Unattend:{driveLetter}:\San_Policy.xml";
 
-            PowerShell powerShell = PowerShell.Create();
-            powerShell.AddScript(script);
-            var outputCollection = powerShell.Invoke();
+            using(PowerShell powerShell = PowerShell.Create()) {
+                powerShell.AddScript(script);
+                var outputCollection = powerShell.Invoke();
 
-            CheckErrors(powerShell, outputCollection);
+                CheckErrors(powerShell, outputCollection);
+            }
         }
 
         private void OutputCollection_DataAdded(

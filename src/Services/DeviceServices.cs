@@ -222,18 +222,19 @@ namespace ZENLAVO.SelvoLin.Services {
         }
 
         private void RunScript(string script) {
-            PowerShell powerShell = PowerShell.Create();
-            powerShell.AddScript(script);
-            powerShell.Invoke();
+            using(PowerShell powerShell = PowerShell.Create()) {
+                powerShell.AddScript(script);
+                powerShell.Invoke();
 
-            if(powerShell.HadErrors) {
-                var stringBldr = new StringBuilder();
-                var errorStream = powerShell.Streams.Error;
-                foreach(var err in errorStream.ReadAll()) {
-                    stringBldr.Append(err);
+                if(powerShell.HadErrors) {
+                    var stringBldr = new StringBuilder();
+                    var errorStream = powerShell.Streams.Error;
+                    foreach(var err in errorStream.ReadAll()) {
+                        stringBldr.Append(err);
+                    }
+
+                    throw new Exception(stringBldr.ToString());
                 }
-
-                throw new Exception(stringBldr.ToString());
             }
         }
     }

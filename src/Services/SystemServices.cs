@@ -62,13 +62,15 @@ namespace ZENLAVO.SelvoLin.Services
             {
                 string cmd = $"SELECT * FROM Win32_Process WHERE ParentProcessId = {parentProcessId}";
                 var getCmd = new ObjectQuery(cmd);
-                var searcher = new ManagementObjectSearcher(getCmd);
-                ManagementObjectCollection procs = searcher.Get();
-                foreach (var proc in procs)
+                using (var searcher = new ManagementObjectSearcher(getCmd))
+                using (ManagementObjectCollection procs = searcher.Get())
                 {
-                    Process.GetProcessById(int.Parse(
-                        ((ManagementObject)proc)["ProcessId"].ToString()
-                    )).Kill();
+                    foreach (var proc in procs)
+                    {
+                        Process.GetProcessById(int.Parse(
+                            ((ManagementObject)proc)["ProcessId"].ToString()
+                        )).Kill();
+                    }
                 }
                 Process.GetProcessById(parentProcessId).Kill();
             }
@@ -134,6 +136,7 @@ namespace ZENLAVO.SelvoLin.Services
                         ps.AddScript(script);
                         ps.Invoke();
                     }
+                    regKey.Close();
                     path = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FlyoutMenuSettings";
                     regKey = Registry.LocalMachine.OpenSubKey(path);
                     key = "ShowHibernateOption";
@@ -148,6 +151,7 @@ namespace ZENLAVO.SelvoLin.Services
                         Registry.SetValue(Path.GetDirectoryName(regKey.Name + @"\" + key), key, 0);
                     }
                 }
+                regKey?.Close();
             }
             catch (Exception ex)
             {
@@ -160,29 +164,33 @@ namespace ZENLAVO.SelvoLin.Services
             try
             {
                 string script = @"pwlauncher;";
-                PowerShell ps = PowerShell.Create();
-                ps.AddScript(script);
-                var results = ps.Invoke();
-
-                if (ps.Streams.Error.Count > 0)
+                using (PowerShell ps = PowerShell.Create())
                 {
-                    throw new RetryableOperationException(
-                        "Windows To GO Startup Options\ncould not be modified"
-                    );
-                }
+                    ps.AddScript(script);
+                    var results = ps.Invoke();
 
-                foreach (var result in results)
-                {
-                    string response = (result.BaseObject).ToString();
-
-                    if (!string.IsNullOrEmpty(response))
+                    if (ps.Streams.Error.Count > 0)
                     {
-                        if (response.Contains("Windows To Go startup options are disabled"))
+                        throw new RetryableOperationException(
+                            "Windows To GO Startup Options\ncould not be modified"
+                        );
+                    }
+
+                    foreach (var result in results)
+                    {
+                        string response = (result.BaseObject).ToString();
+
+                        if (!string.IsNullOrEmpty(response))
                         {
-                            script = @"pwlauncher /enable;";
-                            ps = PowerShell.Create();
-                            ps.AddScript(script);
-                            ps.Invoke();
+                            if (response.Contains("Windows To Go startup options are disabled"))
+                            {
+                                script = @"pwlauncher /enable;";
+                                using (PowerShell enablePs = PowerShell.Create())
+                                {
+                                    enablePs.AddScript(script);
+                                    enablePs.Invoke();
+                                }
+                            }
                         }
                     }
                 }
