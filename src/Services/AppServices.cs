@@ -156,13 +156,12 @@ namespace ZENLAVO.SelvoLin.Services {
 
         internal void ExportResource(string resource, char driveLetter) {
             string fileName = Regex.Replace(resource, @"ZENLAVO.SelvoLin.Resources.", "");
-            Stream input = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource);
-            FileStream output = new FileStream($@"{driveLetter}:\{fileName}", FileMode.Create);
-            for(int i = 0; i < input.Length; i++) {
-                output.WriteByte((byte)input.ReadByte());
+            using(Stream input = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
+            using(FileStream output = new FileStream($@"{driveLetter}:\{fileName}", FileMode.Create)) {
+                for(int i = 0; i < input.Length; i++) {
+                    output.WriteByte((byte)input.ReadByte());
+                }
             }
-            input.Close();
-            output.Close();
         }
 
         internal void AppendToLog(string dataFolder, string message) {

@@ -64,7 +64,10 @@ namespace ZENLAVO.SelvoLin.Services
             {
                 string fileName = "install" + version + ".wim.md5";
                 string uri = Configuration.DownloadServer + fileName;
-                return new WebClient().DownloadString(uri).Split(' ')[0];
+                using (var client = new WebClient())
+                {
+                    return client.DownloadString(uri).Split(' ')[0];
+                }
             }
             catch (Exception ex)
             {
@@ -102,6 +105,10 @@ namespace ZENLAVO.SelvoLin.Services
                 {
                     throw ex;
                 }
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
 
