@@ -7,6 +7,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace ZENLAVO.SelvoLin.Services {
+
+    using Models;
+
     internal class DISMServices {
         private BackgroundWorker Worker;
 
@@ -70,7 +73,7 @@ namespace ZENLAVO.SelvoLin.Services {
                 //Set current value to 0 preventing a weird bug
                 //where the first update has value greater than one
                 //and messes the progress bar
-                Worker.ReportProgress(-3);
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
                 Worker.ReportProgress(decimalValue, content);
             }
         }

@@ -103,7 +103,7 @@ namespace ZENLAVO.SelvoLin.Services
                             "  - System Hibernation wasn't modified by the app.\n" +
                             "  - Windows To Go startup wasn't modified by the app.";
                         }
-                        Worker.ReportProgress(-5, msg);
+                        Worker.ReportProgress((int)EventCode.Completed, msg);
 
                         break;
                     default:
@@ -115,7 +115,7 @@ namespace ZENLAVO.SelvoLin.Services
             {
                 system.AllowSleep();
                 GlobalException = ex;
-                Worker.ReportProgress(-4);
+                Worker.ReportProgress((int)EventCode.ThrowException);
             }
         }
 
@@ -125,19 +125,19 @@ namespace ZENLAVO.SelvoLin.Services
             string userState = e.UserState?.ToString();
             switch (percent)
             {
-                case -1:
+                case (int)EventCode.UpdateMessage:
                     if (!string.IsNullOrEmpty(userState))
                     {
                         GUI.UpdateStatusMessage(userState);
                     }
                     break;
-                case -2:
+                case (int)EventCode.ProgressbarIndeterminate:
                     GUI.ToggleProgressBarIndeterminate(true);
                     break;
-                case -3:
+                case (int)EventCode.ProgressbarNormal:
                     GUI.ToggleProgressBarIndeterminate(false);
                     break;
-                case -4:
+                case (int)EventCode.ThrowException:
                     bool @try = HandleException(GUI.GetWindow());
                     if (@try)
                     {
@@ -150,7 +150,7 @@ namespace ZENLAVO.SelvoLin.Services
                         GUI.ToggleControls(true);
                     }
                     break;
-                case -5:
+                case (int)EventCode.Completed:
                     new DataFolderServices().Clean(Configuration.DataFolder);
                     new AppServices().ShowInfoMessage(
                         GUI.GetWindow(),
@@ -175,19 +175,19 @@ namespace ZENLAVO.SelvoLin.Services
         {
             try
             {
-                Worker.ReportProgress(-1, StateToString(State));
+                Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                 new WebServices(Configuration).DownloadWIM(
                     WIM,
                     Worker
                 );
-                Worker.ReportProgress(-2);
-                Worker.ReportProgress(-1, "Checking local WIM file integrity");
+                Worker.ReportProgress((int)EventCode.ProgressbarIndeterminate);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, "Checking local WIM file integrity");
                 new DataFolderServices().CheckWIMIntegrity(Configuration, WIM);
-                Worker.ReportProgress(-3);
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
             }
             catch (Exception ex)
             {
-                Worker.ReportProgress(-3);
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
                 throw ex;
             }
         }
@@ -200,39 +200,39 @@ namespace ZENLAVO.SelvoLin.Services
                 var devices = new DeviceServices();
                 int driveNumber = Device.DiskNumber;
 
-                Worker.ReportProgress(-2);
-                Worker.ReportProgress(-1, state + ": Cleaning");
+                Worker.ReportProgress((int)EventCode.ProgressbarIndeterminate);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Cleaning");
                 devices.CleanDisk(Device);
 
-                Worker.ReportProgress(-1, state + ": Initializing");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Initializing");
                 devices.InitDisk(Device, PartitionStyle.GPT);
 
-                Worker.ReportProgress(-1, state + ": Creating boot sector");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Creating boot sector");
                 devices.CreateBootPartition(Device);
 
-                Worker.ReportProgress(-1, state + ": Formatting boot sector");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Formatting boot sector");
                 devices.FormatBootPartition(driveNumber, FileSystem.FAT32);
 
-                Worker.ReportProgress(-1, state + ": Creating system sector");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Creating system sector");
                 devices.CreateSystemPartition(Device);
 
-                Worker.ReportProgress(-1, state + ": Formatting system sector");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Formatting system sector");
                 devices.FormatSystemPartition(driveNumber, FileSystem.NTFS);
 
-                Worker.ReportProgress(-1, state + ": Mounting boot sector");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Mounting boot sector");
                 devices.MountBootPartition(Device);
                 devices.MakeBootDriveLetterNonDefault(Device);
 
-                Worker.ReportProgress(-1, state + ": Mounting system sector");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Mounting system sector");
                 devices.MountSystemPartition(Device);
                 devices.MakeSystemDriveLetterNonDefault(driveNumber);
 
-                Worker.ReportProgress(-3);
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
             }
             catch (Exception ex)
             {
-                Worker.ReportProgress(-3);
-                Worker.ReportProgress(-1, state + ": Could not prepare the device");
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Could not prepare the device");
 
                 string msg = "There's been an error while preparing the device:\n"
                     + ex.Message;
@@ -252,26 +252,26 @@ namespace ZENLAVO.SelvoLin.Services
                 string fileName = "Unattend.xml";
                 string originFile = $"{driveLetter}:\\";
 
-                Worker.ReportProgress(-1, "Getting system image ready");
-                Worker.ReportProgress(-2);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, "Getting system image ready");
+                Worker.ReportProgress((int)EventCode.ProgressbarIndeterminate);
                 dism.ApplyImage(Worker, Configuration.DataFolder, wimVersion, driveLetter);
 
-                Worker.ReportProgress(-2);
-                Worker.ReportProgress(-1, state + ": Copying policies");
+                Worker.ReportProgress((int)EventCode.ProgressbarIndeterminate);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Copying policies");
                 app.ExportResource("ZENLAVO.SelvoLin.Resources.San_Policy.xml", driveLetter);
                 app.ExportResource("ZENLAVO.SelvoLin.Resources.AUTORUN.inf", driveLetter);
                 app.ExportResource("ZENLAVO.SelvoLin.Resources.SelvoLinUSB.dll", driveLetter);
                 new DataFolderServices().ExportFile(fileName, Configuration.DataFolder, originFile);
                 dism.ApplyPolicies(driveLetter);
 
-                Worker.ReportProgress(-1, state + ": Making device bootable");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Making device bootable");
                 new DeviceServices().MakeDeviceBootable(Device);
-                Worker.ReportProgress(-3);
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
             }
             catch (Exception ex)
             {
-                Worker.ReportProgress(-3);
-                Worker.ReportProgress(-1, state + ": failed");
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": failed");
                 string msg = "There's been an error while trying to image the device:\n"
                     + ex.Message;
                 throw new Exception(msg);
@@ -284,19 +284,19 @@ namespace ZENLAVO.SelvoLin.Services
             try
             {
                 var devices = new DeviceServices();
-                Worker.ReportProgress(-2);
-                Worker.ReportProgress(-1, state + ": Unmounting boot partition");
+                Worker.ReportProgress((int)EventCode.ProgressbarIndeterminate);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Unmounting boot partition");
                 devices.UnmountBootPartition(Device);
 
-                Worker.ReportProgress(-1, state + ": Unmounting system partition");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Unmounting system partition");
                 devices.UnmountSystemPartition(Device);
 
-                Worker.ReportProgress(-3);
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
             }
             catch (Exception ex)
             {
-                Worker.ReportProgress(-3);
-                Worker.ReportProgress(-1, state + ": Could not unmount device");
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Could not unmount device");
                 string msg = "There's been an error while finalizing the device:\n"
                     + ex.Message;
                 throw new Exception(msg);
@@ -309,18 +309,18 @@ namespace ZENLAVO.SelvoLin.Services
             try
             {
                 var system = new SystemServices();
-                Worker.ReportProgress(-2);
-                Worker.ReportProgress(-1, state + ": Disabling system hibernation");
+                Worker.ReportProgress((int)EventCode.ProgressbarIndeterminate);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Disabling system hibernation");
                 system.DisableSystemHibernation();
 
-                Worker.ReportProgress(-1, state + ": Enabling Windows To Go startup");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Enabling Windows To Go startup");
                 system.EnableWindowsToGoStartup();
-                Worker.ReportProgress(-3);
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
             }
             catch (Exception ex)
             {
-                Worker.ReportProgress(-3);
-                Worker.ReportProgress(-1, "Could not tweak the system");
+                Worker.ReportProgress((int)EventCode.ProgressbarNormal);
+                Worker.ReportProgress((int)EventCode.UpdateMessage, "Could not tweak the system");
                 string msg = "There's been an error while tweaking the system:\n"
                     + ex.Message;
                 throw new RetryableOperationException(msg);

@@ -47,42 +47,42 @@ namespace ZENLAVO.SelvoLin.Services
                 switch (State)
                 {
                     case AppState.CheckWindowsVersion:
-                        Worker.ReportProgress(-1, StateToString(State));
+                        Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                         system.CheckWindowsVersion();
                         goto case AppState.KillOtherInstancesOfApp;
                     case AppState.KillOtherInstancesOfApp:
                         State = AppState.KillOtherInstancesOfApp;
-                        Worker.ReportProgress(-1, StateToString(State));
+                        Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                         system.LookForOtherInstancesOfApp();
                         goto case AppState.SetExecutionType;
                     case AppState.SetExecutionType:
                         State = AppState.SetExecutionType;
-                        Worker.ReportProgress(-1, StateToString(State));
+                        Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                         app.SetExecutionType(Configuration);
                         goto case AppState.SetDataFolder;
                     case AppState.SetDataFolder:
                         State = AppState.SetDataFolder;
-                        Worker.ReportProgress(-1, StateToString(State));
+                        Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                         dataFolders.SetDataFolder(Configuration);
                         goto case AppState.LoadLocalConfigs;
                     case AppState.LoadLocalConfigs:
                         State = AppState.LoadLocalConfigs;
-                        Worker.ReportProgress(-1, StateToString(State));
+                        Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                         app.LoadLocalConfigs(Configuration);
                         goto case AppState.LoadRemoteConfigs;
                     case AppState.LoadRemoteConfigs:
                         State = AppState.LoadRemoteConfigs;
-                        Worker.ReportProgress(-1, StateToString(State));
+                        Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                         app.LoadRemoteConfigs(Configuration);
                         goto case AppState.CheckForUpdates;
                     case AppState.CheckForUpdates:
                         State = AppState.CheckForUpdates;
-                        Worker.ReportProgress(-1, StateToString(State));
+                        Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                         app.CheckForUpdates(Configuration);
                         goto case AppState.CleanDataFolder;
                     case AppState.CleanDataFolder:
                         State = AppState.CleanDataFolder;
-                        Worker.ReportProgress(-1, StateToString(State));
+                        Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                         dataFolders.Clean(Configuration.DataFolder);
                         if (!Configuration.IsAdmin)
                         {
@@ -91,7 +91,7 @@ namespace ZENLAVO.SelvoLin.Services
                         goto case AppState.DiscoverDevices;
                     case AppState.DiscoverDevices:
                         State = AppState.DiscoverDevices;
-                        Worker.ReportProgress(-1, StateToString(State));
+                        Worker.ReportProgress((int)EventCode.UpdateMessage, StateToString(State));
                         devices.DiscoverDevices(Configuration);
                         State = AppState.Done;
                         break;

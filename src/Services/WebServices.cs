@@ -41,7 +41,7 @@ namespace ZENLAVO.SelvoLin.Services
             }
             else
             {
-                Worker.ReportProgress(-1, "Local WIM file found");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, "Local WIM file found");
                 Thread.Sleep(1000);
             }
         }
@@ -128,7 +128,7 @@ namespace ZENLAVO.SelvoLin.Services
             {
                 File.Delete(Output);
                 File.Move(OutputTemp, Output);
-                Worker.ReportProgress(-1, StatusMessage + "Done");
+                Worker.ReportProgress((int)EventCode.UpdateMessage, StatusMessage + "Done");
             }
             else
             {
