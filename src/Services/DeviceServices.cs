@@ -17,11 +17,11 @@ namespace ZENLAVO.SelvoLin.Services {
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
             configuration.DiscoveredDevices = new List<Device>();
             foreach(ManagementObject disk in searcher.Get()) {
-                var busType = int.Parse(disk["BusType"].ToString());
+                var busType = (BusType)int.Parse(disk["BusType"].ToString());
                 switch(busType) {
-                    case 1: break;//SCSI
-                    case 7: break;//USB 
-                    case 15: break;//File Backed Virtual
+                    case BusType.SCSI: break;
+                    case BusType.USB: break;
+                    case BusType.FileBackedVirtual: break;
                     default: continue;
                 }
                 string deviceModel = disk["FriendlyName"].ToString().Trim();
@@ -30,12 +30,12 @@ namespace ZENLAVO.SelvoLin.Services {
 
                 bool isAllowed = configuration.AllowedDevices.Contains(deviceModel) || configuration.AllowAllDevices;
                 if(isAllowed) {
-                    Device d = new Device {
+                    Device device = new Device {
                         Model = deviceModel,
                         DiskNumber = diskNumber,
                         PartitionStyle = (PartitionStyle)partitionStyle
                     };
-                    configuration.DiscoveredDevices.Add(d);
+                    configuration.DiscoveredDevices.Add(device);
                 }
 
                 if(!configuration.IsAdmin && configuration.DiscoveredDevices.Count > 1) {
