@@ -79,11 +79,11 @@ namespace ZENLAVO.SelvoLin.GUI
                 cbDevices.Items.Add(device.Model);
             }
 
-            foreach (KeyValuePair<Enum, String> WIM in Configuration.WIMVersions)
+            foreach (KeyValuePair<Enum, String> wim in Configuration.WIMVersions)
             {
                 // The key goes last in parentheses so the click handler can parse it back to a
                 // WIMType.
-                String displayWim = String.Format("{0} ({1})", WIM.Value, WIM.Key);
+                String displayWim = String.Format("{0} ({1})", wim.Value, wim.Key);
                 cbWims.Items.Add(displayWim);
             }
         }
@@ -97,7 +97,7 @@ namespace ZENLAVO.SelvoLin.GUI
         private void BtnAction_Click(object sender, RoutedEventArgs e)
         {
             // Fresh helper per click; it holds no state between clicks.
-            AppServices AppServices = new AppServices();
+            AppServices app = new AppServices();
 
             // If everything was done, close the app.
             if (State.Equals(AppState.Done))
@@ -112,7 +112,7 @@ namespace ZENLAVO.SelvoLin.GUI
             {
                 String message = "A device hasn't been selected.\n" +
                     "Please, select one and try again";
-                AppServices.ShowInfoMessage(this, message, "No device selected");
+                app.ShowInfoMessage(this, message, "No device selected");
                 return;
             }
 
@@ -126,23 +126,23 @@ namespace ZENLAVO.SelvoLin.GUI
                 {
                     String message = "A WIM version hasn't been selected.\n" +
                         "Please, select one and try again";
-                    AppServices.ShowInfoMessage(this, message, "Missing WIM version");
+                    app.ShowInfoMessage(this, message, "Missing WIM version");
                     return;
                 }
 
                 // Takes the last space-separated word of the text, e.g. "21 H2 (Beta)" gives
                 // "Beta", as FillGUI puts the key last.
-                WIMType ChosenWIM;
+                WIMType chosenWIM;
                 String[] words = cbWims.Text.Split(' ');
-                if (Enum.TryParse(words[words.Length - 1].Replace("(", "").Replace(")", ""), out ChosenWIM) == false)
+                if (Enum.TryParse(words[words.Length - 1].Replace("(", "").Replace(")", ""), out chosenWIM) == false)
                 {
                     String message = "Could not enumerate the selected WIM.";
-                    AppServices.ShowErrorMessage(this, message, "SelvoLin Installer");
+                    app.ShowErrorMessage(this, message, "SelvoLin Installer");
                     return;
                 }
 
                 // Set the WIM to the chosen one.
-                Process.WIM = ChosenWIM;
+                Process.WIM = chosenWIM;
             }
 
             // Check if the user wants to use a custom WIM URL
@@ -154,7 +154,7 @@ namespace ZENLAVO.SelvoLin.GUI
                 {
                     String message = "A WIM version hasn't been specified.\n" +
                         "Please, type in a value and try again";
-                    AppServices.ShowInfoMessage(this, message, "Missing WIM version");
+                    app.ShowInfoMessage(this, message, "Missing WIM version");
                     return;
                 }
 

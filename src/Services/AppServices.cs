@@ -18,8 +18,8 @@ namespace ZENLAVO.SelvoLin.Services {
             bool isAdmin = args.Contains("-admin");
             if(isAdmin) {
                 configuration.IsAdmin = true;
-                bool allowAD = args.Contains("-allDevices");
-                if(allowAD) {
+                bool allowAllDevices = args.Contains("-allDevices");
+                if(allowAllDevices) {
                     configuration.AllowAllDevices = true;
                 }
             }

@@ -56,13 +56,13 @@ namespace ZENLAVO.SelvoLin.Services {
         private void OutputCollection_DataAdded(
             object sender,
             DataAddedEventArgs e) {
-            PSDataCollection<PSObject> myp = sender as PSDataCollection<PSObject>;
+            PSDataCollection<PSObject> outputCollection = sender as PSDataCollection<PSObject>;
 
             //Since this event is called for each word that gets printed to the PS output collection,
             //we use this to print only the last word with a format helpful to gather
             //the percentage for the general progress bar.
-            int lastEntryIndex = myp.Count - 1;
-            string lastEntry = myp[lastEntryIndex].BaseObject.ToString();
+            int lastEntryIndex = outputCollection.Count - 1;
+            string lastEntry = outputCollection[lastEntryIndex].BaseObject.ToString();
             if(!string.IsNullOrEmpty(lastEntry) && lastEntry.Contains("%")) {
                 lastEntry = Regex.Replace(lastEntry, @"\s|\[|=|\.|%|\]", "");
                 int decimalValue = int.Parse(lastEntry) / 10;
@@ -78,8 +78,8 @@ namespace ZENLAVO.SelvoLin.Services {
             }
         }
 
-        private void CheckErrors(PowerShell posh, Collection<PSObject> outputCollection) {
-            if(posh.HadErrors) {
+        private void CheckErrors(PowerShell powerShell, Collection<PSObject> outputCollection) {
+            if(powerShell.HadErrors) {
                 var stringBldr = new StringBuilder();
                 foreach(var outputObj in outputCollection) {
                     var line = outputObj.BaseObject.ToString();
@@ -96,9 +96,9 @@ namespace ZENLAVO.SelvoLin.Services {
         }
 
         private void CheckErrors(
-            PowerShell posh,
+            PowerShell powerShell,
             PSDataCollection<PSObject> outputCollection) {
-            CheckErrors(posh, outputCollection.ReadAll());
+            CheckErrors(powerShell, outputCollection.ReadAll());
         }
     }
 }

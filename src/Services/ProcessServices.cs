@@ -26,7 +26,7 @@ namespace ZENLAVO.SelvoLin.Services
 
         internal bool StartProcessWarning(Window caller)
         {
-            string captin = "Attention";
+            string caption = "Attention";
             string msg =
                 "The application will erase all data on:\n" +
                 $"Disk {Device.DiskNumber} \"{Device.Model}\".\n" +
@@ -34,7 +34,7 @@ namespace ZENLAVO.SelvoLin.Services
             MessageBoxButton btns = MessageBoxButton.YesNo;
             MessageBoxImage img = MessageBoxImage.Warning;
             return MessageBox
-                .Show(caller, msg, captin, btns, img)
+                .Show(caller, msg, caption, btns, img)
                 .Equals(MessageBoxResult.Yes);
         }
 
@@ -138,8 +138,8 @@ namespace ZENLAVO.SelvoLin.Services
                     GUI.ToggleProgressBarIndeterminate(false);
                     break;
                 case (int)EventCode.ThrowException:
-                    bool @try = HandleException(GUI.GetWindow());
-                    if (@try)
+                    bool retry = HandleException(GUI.GetWindow());
+                    if (retry)
                     {
                         StartProcess();
                     }
@@ -198,7 +198,7 @@ namespace ZENLAVO.SelvoLin.Services
             try
             {
                 var devices = new DeviceServices();
-                int driveNumber = Device.DiskNumber;
+                int diskNumber = Device.DiskNumber;
 
                 Worker.ReportProgress((int)EventCode.ProgressbarIndeterminate);
                 Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Cleaning");
@@ -211,13 +211,13 @@ namespace ZENLAVO.SelvoLin.Services
                 devices.CreateBootPartition(Device);
 
                 Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Formatting boot sector");
-                devices.FormatBootPartition(driveNumber, FileSystem.FAT32);
+                devices.FormatBootPartition(diskNumber, FileSystem.FAT32);
 
                 Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Creating system sector");
                 devices.CreateSystemPartition(Device);
 
                 Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Formatting system sector");
-                devices.FormatSystemPartition(driveNumber, FileSystem.NTFS);
+                devices.FormatSystemPartition(diskNumber, FileSystem.NTFS);
 
                 Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Mounting boot sector");
                 devices.MountBootPartition(Device);
@@ -225,7 +225,7 @@ namespace ZENLAVO.SelvoLin.Services
 
                 Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Mounting system sector");
                 devices.MountSystemPartition(Device);
-                devices.MakeSystemDriveLetterNonDefault(driveNumber);
+                devices.MakeSystemDriveLetterNonDefault(diskNumber);
 
                 Worker.ReportProgress((int)EventCode.ProgressbarNormal);
             }
@@ -332,15 +332,15 @@ namespace ZENLAVO.SelvoLin.Services
             bool cancel = false;
             if (state.Equals(AppState.InProgress))
             {
-                string captin = "SelvoLin Installer";
+                string caption = "SelvoLin Installer";
                 string msg = @"The SelvoLin creation is in progress." + "\n"
                     + "Are you sure you'd like to quit?";
                 bool exit = new AppServices()
-                    .ShowRetryMessage(GUI.GetWindow(), msg, captin)
+                    .ShowRetryMessage(GUI.GetWindow(), msg, caption)
                     .Equals(MessageBoxResult.Yes);
                 if (exit)
                 {
-                    new SystemServices().KillAllSubProcessess();
+                    new SystemServices().KillAllSubProcesses();
                 }
                 else
                 {
@@ -349,7 +349,7 @@ namespace ZENLAVO.SelvoLin.Services
             }
             else
             {
-                new SystemServices().KillAllSubProcessess();
+                new SystemServices().KillAllSubProcesses();
             }
             return cancel;
         }

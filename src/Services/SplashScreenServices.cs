@@ -135,8 +135,8 @@ namespace ZENLAVO.SelvoLin.Services
                     Start.ProgressBar.IsIndeterminate = false;
                     break;
                 case EventCode.ThrowException:
-                    bool @try = HandleException();
-                    if (@try)
+                    bool retry = HandleException();
+                    if (retry)
                     {
                         Worker.RunWorkerAsync();
                     }
@@ -164,8 +164,8 @@ namespace ZENLAVO.SelvoLin.Services
                 case AppState.KillOtherInstancesOfApp:
                     if (GlobalException is RetryableOperationException)
                     {
-                        var yn = app.ShowRetryMessage(Start, GlobalException.Message, state);
-                        if (yn.Equals(MessageBoxResult.Yes))
+                        var response = app.ShowRetryMessage(Start, GlobalException.Message, state);
+                        if (response.Equals(MessageBoxResult.Yes))
                         {
                             system.KillOtherInstancesOfApp();
                             State = AppState.SetExecutionType;

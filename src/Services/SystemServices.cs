@@ -55,7 +55,7 @@ namespace ZENLAVO.SelvoLin.Services
             }
         }
 
-        internal void KillAllSubProcessess()
+        internal void KillAllSubProcesses()
         {
             int parentProcessId = Process.GetCurrentProcess().Id;
             try

@@ -80,7 +80,7 @@ namespace ZENLAVO.SelvoLin.Services
         private void StartDownload(Uri uri)
         {
             var client = new WebClient();
-            client.DownloadProgressChanged += WebClient_DownloadProgresschanged;
+            client.DownloadProgressChanged += WebClient_DownloadProgressChanged;
             client.DownloadFileCompleted += WebClient_DownloadFileCompleted;
             try
             {
@@ -112,7 +112,7 @@ namespace ZENLAVO.SelvoLin.Services
             }
         }
 
-        private void WebClient_DownloadProgresschanged(object sender, DownloadProgressChangedEventArgs e)
+        private void WebClient_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             var current = e.BytesReceived;
             var total = e.TotalBytesToReceive;
