@@ -34,7 +34,7 @@ namespace ZENLAVO.SelvoLin.Services {
                 var psAsyncResult = powerShell.BeginInvoke<PSObject, PSObject>(null, outputCollection);
 
                 //Wait for completion
-                while(!(psAsyncResult.IsCompleted)) {
+                while(!psAsyncResult.IsCompleted) {
                     Thread.Sleep(1000);
                 }
 

@@ -17,7 +17,7 @@ namespace ZENLAVO.SelvoLin.Services {
 
         internal void CheckWIMIntegrity(Configuration configuration, WIMType wimType) {
             string wimVersion = configuration.WIMVersions[wimType];
-            string onlineMd5 = new WebServices(configuration).GetOnlineWimMd5(configuration.WIMVersions[wimType]);
+            string onlineMd5 = new WebServices(configuration).GetOnlineWimMd5(wimVersion);
             string localMd5 = WimMd5CheckSum(configuration.DataFolder, wimVersion);
             if(!localMd5.Equals(onlineMd5)) {
                 string msg;

@@ -250,7 +250,7 @@ namespace ZENLAVO.SelvoLin.Services
                 string wimVersion = Configuration.WIMVersions[WIM];
                 char driveLetter = Device.SystemDriveLetter;
                 string fileName = "Unattend.xml";
-                string originFile = $"{driveLetter}:\\";
+                string outputPath = $"{driveLetter}:\\";
 
                 Worker.ReportProgress((int)EventCode.UpdateMessage, "Getting system image ready");
                 Worker.ReportProgress((int)EventCode.ProgressbarIndeterminate);
@@ -261,7 +261,7 @@ namespace ZENLAVO.SelvoLin.Services
                 app.ExportResource("ZENLAVO.SelvoLin.Resources.San_Policy.xml", driveLetter);
                 app.ExportResource("ZENLAVO.SelvoLin.Resources.AUTORUN.inf", driveLetter);
                 app.ExportResource("ZENLAVO.SelvoLin.Resources.SelvoLinUSB.dll", driveLetter);
-                new DataFolderServices().ExportFile(fileName, Configuration.DataFolder, originFile);
+                new DataFolderServices().ExportFile(fileName, Configuration.DataFolder, outputPath);
                 dism.ApplyPolicies(driveLetter);
 
                 Worker.ReportProgress((int)EventCode.UpdateMessage, state + ": Making device bootable");

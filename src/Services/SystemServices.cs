@@ -68,7 +68,7 @@ namespace ZENLAVO.SelvoLin.Services
                     foreach (var proc in procs)
                     {
                         Process.GetProcessById(int.Parse(
-                            ((ManagementObject)proc)["ProcessId"].ToString()
+                            proc["ProcessId"].ToString()
                         )).Kill();
                     }
                 }
@@ -178,7 +178,7 @@ namespace ZENLAVO.SelvoLin.Services
 
                     foreach (var result in results)
                     {
-                        string response = (result.BaseObject).ToString();
+                        string response = result.BaseObject.ToString();
 
                         if (!string.IsNullOrEmpty(response))
                         {

@@ -116,7 +116,7 @@ namespace ZENLAVO.SelvoLin.Services
         {
             var current = e.BytesReceived;
             var total = e.TotalBytesToReceive;
-            int percentage = total > 0 ? (int)Math.Round(((double)current / (double)total) * 100) : 0;
+            int percentage = total > 0 ? (int)Math.Round(((double)current / total) * 100) : 0;
             string strPercent = percentage.ToString().PadRight(3, ' ');
             string progressMsg = StatusMessage + strPercent + "%";
             Worker.ReportProgress(percentage, progressMsg);
